@@ -203,20 +203,19 @@ internal static class Instalador
             finally
             {
                 if (avisos != null) avisos.Close();
-                // The finally block closes the form and removes the temp ZIP even when extraction
-                // throws. The exception still reaches the outer catch.
+                // The finally block closes the form, removes the temp ZIP and restores the kept .env
+                // even when extraction throws. The exception still reaches the outer catch.
                 try { File.Delete(zipTemporal); } catch { }
-            }
 
-            // restaurar la configuracion por encima de lo recien desplegado
-            if (envRespaldado != null && File.Exists(envRespaldado))
-            {
-                // This runs after extraction so the kept .env overwrites any .env shipped in the
-                // package. If extraction throws, this is never reached and the backup stays in the
-                // temp folder.
-                File.Copy(envRespaldado, envActual, true);
-                try { File.Delete(envRespaldado); } catch { }
-                Registrar("configuracion existente restaurada");
+                // restaurar la configuracion por encima de lo recien desplegado
+                if (envRespaldado != null && File.Exists(envRespaldado))
+                {
+                    // This runs after extraction so the kept .env overwrites any .env shipped in the
+                    // package, and also when extraction throws midway, which may have overwritten it.
+                    File.Copy(envRespaldado, envActual, true);
+                    try { File.Delete(envRespaldado); } catch { }
+                    Registrar("configuracion existente restaurada");
+                }
             }
 
             // ----- 6. asistente final
