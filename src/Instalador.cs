@@ -164,8 +164,8 @@ internal static class Instalador
 
             try
             {
-                Assembly yo = Assembly.GetExecutingAssembly();
-                using (Stream recurso = yo.GetManifestResourceStream(RECURSO_ZIP))
+                using (Stream recurso =
+                    Assembly.GetExecutingAssembly().GetManifestResourceStream(RECURSO_ZIP))
                 {
                     // A null stream means the resource is missing. The throw ends the run with
                     // exit code 1 through Fallar.
