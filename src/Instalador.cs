@@ -232,12 +232,10 @@ internal static class Instalador
                 return 0;
             }
 
-            string argumentosAsistente =
-                "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + asistente + "\"";
-
             ProcessStartInfo inicio = new ProcessStartInfo();
             inicio.FileName = "powershell";
-            inicio.Arguments = argumentosAsistente;
+            inicio.Arguments =
+                "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + asistente + "\"";
             inicio.WorkingDirectory = destinoFinal;
             inicio.UseShellExecute = false;
             // The installer does not wait for the assistant to finish.
