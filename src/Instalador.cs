@@ -179,9 +179,9 @@ internal static class Instalador
 
                 // el ZIP ya trae la estructura de carpetas, asi que se
                 // despliega tal cual sobre la carpeta elegida
-                using (ZipArchive entrada = ZipFile.OpenRead(zipTemporal))
+                using (ZipArchive paquete = ZipFile.OpenRead(zipTemporal))
                 {
-                    foreach (ZipArchiveEntry item in entrada.Entries)
+                    foreach (ZipArchiveEntry item in paquete.Entries)
                     {
                         // Entries are resolved under destino, not destinoFinal, so the ZIP's top
                         // folder must be NOMBRE_CARPETA for the .env restore and the assistant
