@@ -62,7 +62,7 @@ internal static class Instalador
             Registrar("=== instalador iniciado ===");
 
             string destino = null;
-            bool mostrarAvances = true;
+            bool interactivo = true;
 
             foreach (string a in argumentos)
             {
@@ -71,7 +71,7 @@ internal static class Instalador
                 if (a.StartsWith("/destino:", StringComparison.OrdinalIgnoreCase))
                     destino = a.Substring("/destino:".Length).Trim('"');
                 else if (a.Equals("/sinasistente", StringComparison.OrdinalIgnoreCase))
-                    mostrarAvances = false;
+                    interactivo = false;
             }
 
             // ----- 1. donde instalar
@@ -100,7 +100,7 @@ internal static class Instalador
             string destinoFinal = Path.Combine(destino, NOMBRE_CARPETA);
 
             // ----- 2. ya hay instalacion
-            if (Directory.Exists(destinoFinal) && mostrarAvances)
+            if (Directory.Exists(destinoFinal) && interactivo)
             {
                 DialogResult resp = MessageBox.Show(
                     "Ya existe una instalacion en:\n" + destinoFinal + "\n\n" +
@@ -131,7 +131,7 @@ internal static class Instalador
 
             // ----- 4. avisos visibles mientras se despliega
             Form avisos = null;
-            if (mostrarAvances)
+            if (interactivo)
             {
                 avisos = new Form();
                 avisos.Text = NOMBRE_CARPETA;
@@ -225,7 +225,7 @@ internal static class Instalador
             if (!File.Exists(asistente))
                 throw new Exception("El paquete se extrajo pero falta el asistente en:\n" + asistente);
 
-            if (!mostrarAvances)
+            if (!interactivo)
             {
                 Registrar("asistente omitido (/sinasistente)");
                 Registrar("=== instalador terminado ===");
